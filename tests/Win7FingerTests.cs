@@ -29,10 +29,12 @@ namespace Tests
             string devices = MTD + " - " + CardReader + "&SUBSYS_1\n"
                 + SystemClass + " 8 " + CardReader + "&SUBSYS_2\n"
                 + Unrelated
-                + MTD + " 0x408 " + CardReader + "&SUBSYS_4 " + CardReader + "\n"
-                + MTD + " 8 " + CardReader + "&SUBSYS_5\n";
-            Assert.Equal("CM_Disable_DevNode 4 " + CardReader + "&SUBSYS_4\n"
-                + "CM_Enable_DevNode 4 " + CardReader + "&SUBSYS_4\n"
+                // Hardware IDs longer than the 512-byte buffer they are first read into.
+                + MTD + " 8" + string.Concat(System.Linq.Enumerable.Repeat(@" PCI\VEN_8086&DEV_0001&SUBSYS_00000000&REV_00", 8)) + "\n"
+                + MTD + " 0x408 " + CardReader + "&SUBSYS_5 " + CardReader + "\n"
+                + MTD + " 8 " + CardReader + "&SUBSYS_6\n";
+            Assert.Equal("CM_Disable_DevNode 5 " + CardReader + "&SUBSYS_5\n"
+                + "CM_Enable_DevNode 5 " + CardReader + "&SUBSYS_5\n"
                 + "CM_Reenumerate_DevNode 0 4\n", RunOn(devices));
         }
 

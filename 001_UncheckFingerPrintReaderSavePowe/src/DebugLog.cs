@@ -29,11 +29,13 @@ namespace UncheckFingerPrintReaderSavePower
                 }
                 else
                 {
-                    EventLog eventLog1 = new EventLog();
-                    // The entry is written under this source name into OutLog.
-                    eventLog1.Source = "PowerBIOSServer_Out";
-                    eventLog1.Log = "OutLog";
-                    eventLog1.WriteEntry(log);
+                    using (EventLog eventLog1 = new EventLog())
+                    {
+                        // The entry is written under this source name into OutLog.
+                        eventLog1.Source = "PowerBIOSServer_Out";
+                        eventLog1.Log = "OutLog";
+                        eventLog1.WriteEntry(log);
+                    }
 
                     return true;
                 }

@@ -94,7 +94,9 @@ namespace Win7Finger
         static private string VID = null;
         static private string PID = null;
         static private string Device = null;
-        static System.Diagnostics.EventLog eventLog1 = new System.Diagnostics.EventLog();
+        // The fixes record their entries in the vendor's OutLog, under the source that
+        // UncheckFingerPrintReaderSavePower writes with.
+        static System.Diagnostics.EventLog eventLog1 = new System.Diagnostics.EventLog() { Source = "PowerBIOSServer_Out", Log = "OutLog" };
         public struct COPYDATASTRUCT
     {
         public Int32 dwData;
@@ -306,8 +308,9 @@ namespace Win7Finger
         }
 
         /// <summary>
-        /// Reads one registry property of a device as UTF-16 text through a 512-byte unmanaged
-        /// buffer, which is always freed in the finally block.
+        /// Reads one registry property of a device as UTF-16 text through an unmanaged buffer of
+        /// 512 bytes, or of the property's size where that is larger, which is always freed in the
+        /// finally block.
         /// </summary>
         static string GetStringPropertyForDevice(IntPtr info,
             SP_DEVINFO_DATA devdata, uint propId)
@@ -323,6 +326,13 @@ namespace Win7Finger
                 // local copy.
                 SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
                   propId, out regType, ptrBuf, bufSize, ref requiredSize);
+                if (requiredSize > bufSize)
+                {
+                    bufSize = requiredSize;
+                    ptrBuf = Marshal.ReAllocHGlobal(ptrBuf, (IntPtr)(int)bufSize);
+                    SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
+                      propId, out regType, ptrBuf, bufSize, ref requiredSize);
+                }
 
                 // The hardware ID property is a multi-string: several IDs separated by NUL
                 // characters. The decoded string therefore keeps those NULs, and a caller's
@@ -896,7 +906,7 @@ namespace Win7Finger
                                 // RegQueryValueEx needs.
                                 IntPtr regKey = SetupDiOpenDevRegKey(info, ref devdata,
                                 DIREG_DEV, 0, DICS_FLAG_GLOBAL, KEY_QUERY_VALUE);
-                                if (regKey == IntPtr.Zero)
+                                if (regKey == new IntPtr(-1))
                                     MessageBox.Show("Failed to open a registry key for device-specific configuration information");
 
                                 byte[] portName = new byte[BUFFER_SIZE];
@@ -909,6 +919,7 @@ namespace Win7Finger
                                     if (result2 != 0)
                                     {
                                         MessageBox.Show("Can not read registry value PortName for device " + devdata.classGuid.ToString()+ ", result= " + result2.ToString());
+                                        return;
                                     }
                                 }
                                 finally
@@ -945,8 +956,8 @@ namespace Win7Finger
 
         /// <summary>
         /// Runs pnputil through PowerShell to remove the CLV0002 device and force-delete its driver
-        /// package. Every step is timed with fixed sleeps rather than by waiting for each process
-        /// to exit.
+        /// package. The listing is read once its process has exited; the later steps are timed with
+        /// fixed sleeps rather than by waiting for each process to exit.
         /// </summary>
         public static void CLV0002_DeleteDriver()
         {
@@ -963,8 +974,8 @@ namespace Win7Finger
                 // read back below.
                 process.StartInfo.Arguments = "pnputil -e > oem.txt";
                 process.Start();
-                // Close releases the Process object without waiting for the command to finish. The
-                // fixed 2 s sleep that follows is the only wait before oem.txt is read.
+                // oem.txt is complete only once the listing command has finished.
+                process.WaitForExit();
                 process.Close();
 
                 Thread.Sleep(2000);
