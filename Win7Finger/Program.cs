@@ -329,7 +329,7 @@ namespace Win7Finger
                 if (requiredSize > bufSize)
                 {
                     bufSize = requiredSize;
-                    ptrBuf = Marshal.ReAllocHGlobal(ptrBuf, (IntPtr)(int)bufSize);
+                    ptrBuf = Marshal.ReAllocHGlobal(ptrBuf, (IntPtr)bufSize);
                     SetupDiGetDeviceRegistryPropertyW(info, ref devdata,
                       propId, out regType, ptrBuf, bufSize, ref requiredSize);
                 }
@@ -402,7 +402,6 @@ namespace Win7Finger
                     sbuf = "";
                         if (devdata.classGuid == class_guid)
                         {
-                            string did = devdata.devInst.ToString();
                             sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                             if (sbuf != null)
                             {
@@ -438,7 +437,6 @@ namespace Win7Finger
                                                 ref prop, (uint)Marshal.SizeOf(prop));
                                             CheckError("SetupDiSetClassInstallParams", -1);
                                             SetupDiChangeState(info, ref devdata);
-                                            int error= Marshal.GetLastWin32Error();
                                             CheckError("SetupDiChangeState", -1);
 
                                             // The device stays disabled for 2 s before being
@@ -454,7 +452,6 @@ namespace Win7Finger
                                                 ref prop, (uint)Marshal.SizeOf(prop));
                                             CheckError("SetupDiSetClassInstallParams", -1);
                                             SetupDiChangeState(info, ref devdata);
-                                            error = Marshal.GetLastWin32Error();
                                             CheckError("SetupDiChangeState", -1);
                                                 
                                         }
@@ -505,7 +502,6 @@ namespace Win7Finger
                     sbuf = "";
                     if (devdata.classGuid==SystemGuid)
                     {
-                        string did=devdata.devInst.ToString();
                         sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if(sbuf != null)
                         {
@@ -533,7 +529,6 @@ namespace Win7Finger
                                             ref prop, (uint)Marshal.SizeOf(prop));
                                         CheckError("SetupDiSetClassInstallParams", -1);
                                         SetupDiChangeState(info, ref devdata);
-                                        int error = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState", -1);
 
                                         Thread.Sleep(2000);
@@ -543,7 +538,6 @@ namespace Win7Finger
                                             ref prop, (uint)Marshal.SizeOf(prop));
                                         CheckError("SetupDiSetClassInstallParams", -1);
                                         SetupDiChangeState(info, ref devdata);
-                                        error = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState", -1);
                                     }
                                     // Unlike FixDevice, the return sits inside the status check. A
@@ -589,7 +583,6 @@ namespace Win7Finger
                     sbuf = "";
                     if (devdata.classGuid == USB)
                     {
-                        string did = devdata.devInst.ToString();
                         sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (sbuf != null)
                         {
@@ -609,7 +602,6 @@ namespace Win7Finger
                                         Thread.Sleep(2000);
 
                                         SetupDiChangeState(info, ref devdata);
-                                        int error = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState", -1);
                                     }
                                     return;
@@ -652,7 +644,6 @@ namespace Win7Finger
                     sbuf = "";
                     if (devdata.classGuid == USB)
                     {
-                        string did = devdata.devInst.ToString();
                         sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (sbuf != null)
                         {
@@ -714,7 +705,6 @@ namespace Win7Finger
                             sbuf = "";
                             if (devdata.classGuid == USB)
                             {
-                                string did = devdata.devInst.ToString();
                                 sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                                 if (sbuf != null)
                                 {
@@ -780,7 +770,6 @@ namespace Win7Finger
                     sbuf = "";
                     if (devdata.classGuid == USB)
                     {
-                        string did = devdata.devInst.ToString();
                         sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (sbuf != null)
                         {
@@ -834,7 +823,6 @@ namespace Win7Finger
                     sbuf = "";
                     if (devdata.classGuid == MTD)
                     {
-                        string did = devdata.devInst.ToString();
                         sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
                         if (sbuf != null)
                         {
@@ -892,12 +880,11 @@ namespace Win7Finger
                     sbuf = "";
                     if (devdata.classGuid == SystemGuid)
                     {
-                        string did = devdata.devInst.ToString();
                         sbuf = GetStringPropertyForDevice(info, devdata, (uint)SPDRP.SPDRP_HARDWAREID);
 
                         if (sbuf != null)
                         {
-                            MessageBox.Show("devicepath=" + sbuf.ToString());
+                            MessageBox.Show("devicepath=" + sbuf);
 
                             if (sbuf.Contains("ACPI\\CLV0002"))
                             {
@@ -935,7 +922,7 @@ namespace Win7Finger
                                 // The decoded PortName text is passed on as the INF file name to
                                 // uninstall. SUOI_FORCEDELETE asks for removal even when a device
                                 // still uses the INF.
-                                bool res = SetupUninstallOEMInf(sportName,SetupUOInfFlags.SUOI_FORCEDELETE,IntPtr.Zero);
+                                SetupUninstallOEMInf(sportName,SetupUOInfFlags.SUOI_FORCEDELETE,IntPtr.Zero);
                                 return;
                             }
                         }
