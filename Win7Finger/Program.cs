@@ -246,7 +246,7 @@ namespace Win7Finger
             ref SP_DEVINFO_DATA deviceInfoData,
             uint scope,
             uint hwProfile,
-            uint parameterRegistryValueKind,
+            uint keyType,
             uint samDesired
         );
       
@@ -339,12 +339,12 @@ namespace Win7Finger
                 // Contains test matches against any one of the IDs.
                 byte[] bufout = new byte[requiredSize];
                 Marshal.Copy(ptrBuf, bufout, 0, (int)requiredSize);
-                int i = Marshal.GetLastWin32Error();
+                int error = Marshal.GetLastWin32Error();
                 // ERROR_INVALID_DATA means the device has no such property. Returning null makes
                 // callers skip the device instead of throwing.
-                if (i == ERROR_INVALID_DATA)
+                if (error == ERROR_INVALID_DATA)
                     return null;
-                CheckError("SetupDiGetDeviceProperty", i);
+                CheckError("SetupDiGetDeviceProperty", error);
                 return Encoding.Unicode.GetString(bufout);
             }
             finally
@@ -357,7 +357,7 @@ namespace Win7Finger
         public static int ScanForHardwareChanges()
         {
             uint dev = 0;
-            if(CM_Locate_DevNode(ref dev, null, 0) !=0)
+            if(CM_Locate_DevNode(ref dev, null, CM_LOCATE_DEVNODE_NORMAL) !=0)
             {
                 return -1;
             }
@@ -484,11 +484,11 @@ namespace Win7Finger
 
         private static void FixNH50Ax_HDA()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
                 string sbuf;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -565,11 +565,11 @@ namespace Win7Finger
 
         private static void FixNH50Ax_USB31()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
                 string sbuf;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -626,11 +626,11 @@ namespace Win7Finger
 
         private static void FixNH50ADS_USB31()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
                 string sbuf;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -685,13 +685,13 @@ namespace Win7Finger
         /// </summary>
         public static void FixPBB50RCV_TypeC_Remove()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             string sbuf;
             string lbuf = "";
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -752,11 +752,11 @@ namespace Win7Finger
 
         public static void FixPBB50RCV_TypeC_Rescan()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
                 string sbuf;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -805,11 +805,11 @@ namespace Win7Finger
 
         public static void FixNLxxRU_CardReader_DisableEnable()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
                 string sbuf;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -862,11 +862,11 @@ namespace Win7Finger
         /// </summary>
         public static void RemoveCLV0002()
         {
-            Guid netclassguid = Guid.Empty;
+            Guid classguid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref netclassguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref classguid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs", -1);
                 string sbuf;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -892,7 +892,7 @@ namespace Win7Finger
                                 // The key is opened for query access only, which is all
                                 // RegQueryValueEx needs.
                                 IntPtr regKey = SetupDiOpenDevRegKey(info, ref devdata,
-                                DIREG_DEV, 0, DICS_FLAG_GLOBAL, KEY_QUERY_VALUE);
+                                DICS_FLAG_GLOBAL, 0, DIREG_DEV, KEY_QUERY_VALUE);
                                 if (regKey == new IntPtr(-1))
                                     MessageBox.Show("Failed to open a registry key for device-specific configuration information");
 
@@ -902,10 +902,10 @@ namespace Win7Finger
                                 try
                                 {
                                     uint type;
-                                    int result2 = RegQueryValueEx(regKey, "PortName", 0,out type, portName, ref nSize);
-                                    if (result2 != 0)
+                                    int result = RegQueryValueEx(regKey, "PortName", 0,out type, portName, ref nSize);
+                                    if (result != 0)
                                     {
-                                        MessageBox.Show("Can not read registry value PortName for device " + devdata.classGuid.ToString()+ ", result= " + result2.ToString());
+                                        MessageBox.Show("Can not read registry value PortName for device " + devdata.classGuid.ToString()+ ", result= " + result.ToString());
                                         return;
                                     }
                                 }
